@@ -159,8 +159,8 @@ public class AFUIManager
             }
 
             // afmenu is stored with a null GameObject, so every later use of it checks the name
-            // first and never calls SetActive on it.
-            displayDic.Add(name, null);
+            // first and never calls SetActive on it. Opening it again while displayed keeps the entry.
+            displayDic[name] = null;
 
             return;
         }
@@ -299,10 +299,6 @@ public class AFUIManager
     private void LoadResourceDone(object retval, object param)
     {
         OpenParam open = (OpenParam)param;
-        if (open.delayToHandleOtherUI)
-        {
-            HandleOtherUI(open.panelData);
-        }
 
         // This is removed before CheckWillBeClose, so a panel is never weighed against its own
         // pending load. A failed load still clears it.
@@ -319,6 +315,11 @@ public class AFUIManager
         if (CheckWillBeClose(open))
         {
             return;
+        }
+
+        if (open.delayToHandleOtherUI)
+        {
+            HandleOtherUI(open.panelData);
         }
 
         GameObject obj = CreatePanel(open, asset);
@@ -391,6 +392,8 @@ public class AFUIManager
         if (displayDic.ContainsKey(op.panelData.name))
         {
             Debug.Log("一个name为:" + op.panelData.name + "的界面已存在");
+            GameObject.Destroy(obj);
+            return null;
         }
 
         if (!displayDic.ContainsKey(op.panelData.name))
@@ -424,10 +427,12 @@ public class AFUIManager
                     kvp.Value.SetActive(false);
                 }
 
-                if (!hideDic.ContainsKey(kvp.Key))
+                // A panel opened again while hidden replaces its hidden copy.
+                if (hideDic.ContainsKey(kvp.Key))
                 {
-                    hideDic.Add(kvp.Key, kvp.Value);
+                    GameObject.Destroy(hideDic[kvp.Key]);
                 }
+                hideDic[kvp.Key] = kvp.Value;
 
                 if (!removeList.Contains(kvp.Key))
                 {
@@ -581,6 +586,14 @@ public class AFUIManager
             ZalvaNo.AFUIData panelData = panelDataDic[kvp.Key];
             if (!HasChildInDisplay(panelData))
             {
+                // A panel opened again while hidden is on display already, so its hidden copy goes.
+                if (displayDic.ContainsKey(kvp.Key))
+                {
+                    GameObject.Destroy(kvp.Value);
+                    removeList.Add(kvp.Key);
+                    continue;
+                }
+
                 if (kvp.Key.Equals("afmenu"))
                 {
                     ZalvaNo.MsgDispatch.SendMsg("AFUIManager_ShowAFMenu", null, true);

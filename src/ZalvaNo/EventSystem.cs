@@ -107,6 +107,10 @@ namespace ZalvaNo
 
         public void Trigger<T>(EventId eventId, T param)
         {
+            // A nested Trigger for the same id puts the flag back as it found it, so only the
+            // outermost call applies queued removals and its loop keeps the list it counted.
+            bool wasTriggering;
+            _triggeringDictionary.TryGetValue(eventId, out wasTriggering);
             _triggeringDictionary[eventId] = true;
             List<Delegate> value;
             if (_newEventDictionary.TryGetValue(eventId, out value))
@@ -147,13 +151,14 @@ namespace ZalvaNo
                     }
                     else
                     {
-                        // This throws with the triggering flag still set, so later removals for
-                        // this id stay postponed until another Trigger for it completes.
+                        // The flag is put back before throwing, so later removals for this id
+                        // are not postponed.
+                        _triggeringDictionary[eventId] = wasTriggering;
                         throw new Exception("wrong paramter, the type should be" + value[i].GetType());
                     }
                 }
 
-                _triggeringDictionary[eventId] = false;
+                _triggeringDictionary[eventId] = wasTriggering;
                 if (list != null)
                 {
                     if (!_removeDictionary.ContainsKey(eventId))
@@ -170,7 +175,7 @@ namespace ZalvaNo
             }
             else
             {
-                _triggeringDictionary[eventId] = false;
+                _triggeringDictionary[eventId] = wasTriggering;
             }
         }
     }

@@ -649,14 +649,17 @@ namespace ZalvaNo
 								if (!info.NeedDecode)
 								{
 									AssetBundle assetBundle = AssetBundle.LoadFromMemory(curBytes);
-									string[] names = assetBundle.GetAllAssetNames();
+									string[] names = assetBundle != null ? assetBundle.GetAllAssetNames() : null;
 									if (names != null && names.Length > 0)
 									{
 										AssetBundleRequest abr = assetBundle.LoadAssetAsync(names[0]);
 										yield return abr;
 										result = abr.asset;
 									}
-									assetBundle.Unload(false);
+									if (assetBundle != null)
+									{
+										assetBundle.Unload(false);
+									}
 								}
 							}
 
@@ -680,6 +683,7 @@ namespace ZalvaNo
 								if(queue.IsPausing)
 								{
 									www.Dispose();
+									www = null;
 									break;
 								}
 
@@ -687,7 +691,8 @@ namespace ZalvaNo
                             }
                             queue.CurrentWWWUrl = null;
 
-							if (queue.IsPausing)
+							// A download that finished before the pause is handled as usual.
+							if (www == null)
 							{
 								continue;
 							}
@@ -755,14 +760,17 @@ namespace ZalvaNo
                                 if (!info.NeedDecode)
                                 {
 									AssetBundle assetBundle = www.assetBundle;
-									string[] names = assetBundle.GetAllAssetNames();
+									string[] names = assetBundle != null ? assetBundle.GetAllAssetNames() : null;
 									if (names != null && names.Length > 0)
 									{
 										AssetBundleRequest abr = assetBundle.LoadAssetAsync(names[0]);
 										yield return abr;
 										result = abr.asset;
 									}
-									assetBundle.Unload(false);
+									if (assetBundle != null)
+									{
+										assetBundle.Unload(false);
+									}
                                 }
                             }
 

@@ -141,6 +141,7 @@ public class LoaderTests
         AssetBundle assetBundle = Assert.IsType<AssetBundle>(LoadAndWait(new LoadInfo(bundle, WWWEnum.ASSETBUNDLE, 0)));
         Assert.Equal(new[] { "first", "second" }, assetBundle.GetAllAssetNames());
         Assert.Equal("first", Assert.IsType<GameObject>(LoadAndWait(new LoadInfo(bundle, WWWEnum.MAIN_ASSET, 0))).name);
+        Assert.Null(LoadAndWait(new LoadInfo(Text("l2bad.bundle", "not a bundle"), WWWEnum.MAIN_ASSET, 0)));
         Assert.Null(LoadAndWait(new LoadInfo("file:///" + Frames.TempDir + "/none.txt", WWWEnum.TEXT, 0)));
     }
 
@@ -312,6 +313,7 @@ public class LoaderTests
         try
         {
             Assert.Equal("web", Await(Load(info, loader)));
+            Assert.Null(Await(Load(new LoadInfo(Text("l10bad.bundle", "not a bundle").Substring("file:///".Length), WWWEnum.MAIN_ASSET, 0), loader)));
         }
         finally
         {

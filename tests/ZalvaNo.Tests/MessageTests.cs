@@ -105,6 +105,15 @@ public class MessageTests
         events.Trigger("e", 1);
         events.Trigger("e", 1);
         Assert.Equal(new[] { "first", "second", "first" }, calls);
+
+        calls.Clear();
+        Action<int> third = i => calls.Add("third");
+        events.AddListener<int>("nested", i => { calls.Add("outer" + i); if (i == 0) { events.RemoveListener("nested", third); events.Trigger("nested", 1); } });
+        events.AddListener("nested", third);
+        events.AddListener<int>("nested", i => calls.Add("last" + i));
+        events.Trigger("nested", 0);
+        events.Trigger("nested", 2);
+        Assert.Equal(new[] { "outer0", "outer1", "third", "last1", "third", "last0", "outer2", "last2" }, calls);
     }
 
     [Fact]

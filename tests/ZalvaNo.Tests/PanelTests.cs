@@ -131,6 +131,17 @@ public class PanelTests
         ui.Close("child2");
         Assert.True(main.activeSelf);
         Assert.True(ui.IsPanelDisplay("main"));
+
+        Open(ui, "child");
+        GameObject again = Open(ui, "main");
+        ui.Close("child");
+        Assert.True(main == null && again.activeSelf && !ui.IsPanelHide("main"));
+        Open(ui, "child");
+        GameObject third = Open(ui, "main");
+        Open(ui, "child2");
+        ui.Close("child");
+        ui.Close("child2");
+        Assert.True(again == null && third.activeSelf && ui.IsPanelDisplay("main"));
     }
 
     [Fact]
@@ -173,8 +184,12 @@ public class PanelTests
         Frames.RunUntil(() => closed == 1);
         MsgDispatch.RemoveListener("AFUIManager_ClosePanelSucceed", listener);
 
+        List<GameObject> panels = new List<GameObject>();
+        ui.Open("child2", null, panels.Add);
+        ui.Open("child2", null, panels.Add);
+        Open(ui, "notice");
         ui.CloseAll();
-        Assert.True(main == null);
+        Assert.True(main == null && panels.TrueForAll(x => x == null));
         Assert.Equal(0, ui.GetDisplayPanelCount());
         Assert.False(ui.IsPanelHide("main"));
     }
@@ -191,11 +206,12 @@ public class PanelTests
         MsgDispatch.AddListener("AFUIManager_HideAFMenu", hide);
         MsgDispatch.AddListener("AFUIManager_ShowAFMenu", show);
         ui.Open("afmenu", "open");
+        ui.Open("afmenu", "again");
         Assert.True(ui.IsPanelDisplay("afmenu"));
         Open(ui, "menuchild");
         ui.Close("menuchild");
         ui.Close("afmenu");
-        Assert.Equal(new object[] { "open", "hide", "show", "close" }, shield);
+        Assert.Equal(new object[] { "open", "again", "hide", "show", "close" }, shield);
 
         ui.SetFullShiledOpenImpl(null);
         ui.SetFullShiledCloseImpl(null);
