@@ -10,7 +10,7 @@ namespace ZalvaNo
     /// </summary>
     public class EventSystem<EventId>
     {
-        private Dictionary<EventId, List<Delegate>> _newEventDictionary = new Dictionary<EventId, List<Delegate>>();
+        private Dictionary<EventId, List<Delegate>> _eventDictionary = new Dictionary<EventId, List<Delegate>>();
 
         private Dictionary<EventId, List<Delegate>> _removeDictionary = new Dictionary<EventId, List<Delegate>>();
 
@@ -33,22 +33,22 @@ namespace ZalvaNo
         public void AddListener<T>(EventId eventId, Action<T> action)
         {
             List<Delegate> list;
-            if (!_newEventDictionary.ContainsKey(eventId))
+            if (!_eventDictionary.ContainsKey(eventId))
             {
                 list = new List<Delegate>(1);
                 list.Add(action);
-                _newEventDictionary.Add(eventId, list);
+                _eventDictionary.Add(eventId, list);
             }
             else
             {
-                List<Delegate> list2 = _newEventDictionary[eventId];
+                list = _eventDictionary[eventId];
                 // Only the first entry's type is compared, so the first AddListener call fixes the
                 // payload type for that id until all its listeners are removed.
-                if (action.GetType() != list2[0].GetType())
+                if (action.GetType() != list[0].GetType())
                 {
-                    throw new Exception(string.Format("Add event failed, Event is {0}. Type is {1}, Type added is {2}.", eventId, list2[0].GetType().Name, action.GetType().Name));
+                    throw new Exception(string.Format("Add event failed, Event is {0}. Type is {1}, Type added is {2}.", eventId, list[0].GetType().Name, action.GetType().Name));
                 }
-                list2.Add(action);
+                list.Add(action);
             }
         }
 
@@ -73,36 +73,36 @@ namespace ZalvaNo
             DoRemove(eventId);
         }
 
-        private void DoRemove(EventId type)
+        private void DoRemove(EventId eventId)
         {
-            bool value = false;
+            bool triggering = false;
             // While a Trigger for this id is running, pending removals stay queued; Trigger
             // applies them once its loop ends.
-            if (_triggeringDictionary.TryGetValue(type, out value) && value)
+            if (_triggeringDictionary.TryGetValue(eventId, out triggering) && triggering)
             {
                 return;
             }
 
-            List<Delegate> value2;
-            List<Delegate> value3;
-            if (_removeDictionary.TryGetValue(type, out value2) && _newEventDictionary.TryGetValue(type, out value3))
+            List<Delegate> removeList;
+            List<Delegate> listeners;
+            if (_removeDictionary.TryGetValue(eventId, out removeList) && _eventDictionary.TryGetValue(eventId, out listeners))
             {
-                for (int i = 0; i < value2.Count; i++)
+                for (int i = 0; i < removeList.Count; i++)
                 {
-                    value3.Remove(value2[i]);
+                    listeners.Remove(removeList[i]);
                 }
 
                 // An id with no listeners left is dropped, so a later AddListener may register a
                 // different delegate type for it.
-                if (value3.Count == 0)
+                if (listeners.Count == 0)
                 {
-                    _newEventDictionary.Remove(type);
+                    _eventDictionary.Remove(eventId);
                 }
             }
 
             // Queued removals for the id are discarded here even when the id had no listeners, so
             // removing an unknown listener has no lasting effect.
-            _removeDictionary.Remove(type);
+            _removeDictionary.Remove(eventId);
         }
 
         public void Trigger<T>(EventId eventId, T param)
@@ -112,16 +112,15 @@ namespace ZalvaNo
             bool wasTriggering;
             _triggeringDictionary.TryGetValue(eventId, out wasTriggering);
             _triggeringDictionary[eventId] = true;
-            List<Delegate> value;
-            if (_newEventDictionary.TryGetValue(eventId, out value))
+            List<Delegate> listeners;
+            if (_eventDictionary.TryGetValue(eventId, out listeners))
             {
-                List<Delegate> list = null;
-                int i = 0;
+                List<Delegate> destroyedList = null;
                 // The count is read once, so listeners added during this trigger are not called
                 // until the next one.
-                for (int count = value.Count; i < count; i++)
+                for (int i = 0, count = listeners.Count; i < count; i++)
                 {
-                    Action<T> action = value[i] as Action<T>;
+                    Action<T> action = listeners[i] as Action<T>;
                     if (null != action)
                     {
                         // A Unity object that was destroyed compares equal to null, so instance
@@ -132,7 +131,7 @@ namespace ZalvaNo
                             // One failing listener is logged and the remaining ones still run.
                             try
                             {
-                                (action as Action<T>)(param);
+                                action(param);
                             }
                             catch (Exception e)
                             {
@@ -141,12 +140,12 @@ namespace ZalvaNo
                         }
                         else
                         {
-                            if (list == null)
+                            if (destroyedList == null)
                             {
-                                list = new List<Delegate>();
+                                destroyedList = new List<Delegate>();
                             }
 
-                            list.Add(action);
+                            destroyedList.Add(action);
                         }
                     }
                     else
@@ -154,20 +153,20 @@ namespace ZalvaNo
                         // The flag is put back before throwing, so later removals for this id
                         // are not postponed.
                         _triggeringDictionary[eventId] = wasTriggering;
-                        throw new Exception("wrong paramter, the type should be" + value[i].GetType());
+                        throw new Exception("wrong paramter, the type should be" + listeners[i].GetType());
                     }
                 }
 
                 _triggeringDictionary[eventId] = wasTriggering;
-                if (list != null)
+                if (destroyedList != null)
                 {
                     if (!_removeDictionary.ContainsKey(eventId))
                     {
-                        _removeDictionary.Add(eventId, list);
+                        _removeDictionary.Add(eventId, destroyedList);
                     }
                     else
                     {
-                        _removeDictionary[eventId].AddRange(list);
+                        _removeDictionary[eventId].AddRange(destroyedList);
                     }
                 }
 
