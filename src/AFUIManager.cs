@@ -11,7 +11,7 @@ public class AFUIManager
     public delegate object LoadResourceDelegate(string url, ZalvaNo.LoadCallback loadCompleted, object param, bool IsSaveFile = false, string manageTag = null, bool needDecode = true);
     private Transform winTransform = null;
     private LoadResourceDelegate LoadResourceFunction;
-    private string assertPath;
+    private string assetPath;
 
     private Dictionary<string, ZalvaNo.AFUIData> panelDataDic = new Dictionary<string, ZalvaNo.AFUIData>();
     private List<string> openTaskList = new List<string>();
@@ -46,11 +46,11 @@ public class AFUIManager
         isLocked = false;
     }
 
-    public void Init(string jsonPath, Transform winTransform, LoadResourceDelegate LoadResourceFunction, string assertPath)
+    public void Init(string jsonPath, Transform winTransform, LoadResourceDelegate LoadResourceFunction, string assetPath)
     {
         this.winTransform = winTransform;
         this.LoadResourceFunction = LoadResourceFunction;
-        this.assertPath = assertPath;
+        this.assetPath = assetPath;
 
         JsonData jsonData = JsonMapper.ToObject(GetJsonString(jsonPath));
         InitDataDictionary(jsonData);
@@ -176,7 +176,7 @@ public class AFUIManager
         // The name is listed before the load starts, so CheckWillBeClose can weigh this pending
         // panel against other panels that finish loading first.
         openTaskList.Add(name);
-        object ob = LoadResourceFunction(assertPath + panelData.path, LoadResourceDone, openParam, save, null, false);
+        object ob = LoadResourceFunction(assetPath + panelData.path, LoadResourceDone, openParam, save, null, false);
         // A non-null return means the resource was available at once and is handled here.
         // Otherwise LoadResourceDone runs later through the callback.
         if (ob != null)
@@ -289,8 +289,7 @@ public class AFUIManager
         List<string> parentList = new List<string>();
         for(int i = 0; i < jsonData.Count; ++i)
         {
-            string name = (jsonData[i]).ToString();
-            parentList.Add(name);
+            parentList.Add(jsonData[i].ToString());
         }
 
         return parentList;
