@@ -368,10 +368,10 @@ namespace ZalvaNo
 				int index = url.IndexOf("//", StringComparison.Ordinal);
 				if (index > 0)
 				{
-					string s0 = url.Substring(0, index + "//".Length);
-					string s1 = url.Substring(index + "//".Length);
-					s1 = s1.Replace("//", "/");
-					info.Url = s0 + s1;
+					string prefix = url.Substring(0, index + "//".Length);
+					string rest = url.Substring(index + "//".Length);
+					rest = rest.Replace("//", "/");
+					info.Url = prefix + rest;
 				}
 			}
 
@@ -470,8 +470,8 @@ namespace ZalvaNo
 				ClearRestLoadInfo(queue.RestLoadInfo);
 			}
 
-			int category2 = -(category + 1);
-			if (mLoadQueues.TryGetValue(category2, out queue))
+			int mirrorCategory = -(category + 1);
+			if (mLoadQueues.TryGetValue(mirrorCategory, out queue))
 			{
 				queue.Clear();
 				ClearRestLoadInfo(queue.RestLoadInfo);
@@ -573,8 +573,8 @@ namespace ZalvaNo
 				queue.IsPausing = isPause;
 			}
 
-			int category2 = -(category + 1);
-			if (mLoadQueues.TryGetValue(category2, out queue))
+			int mirrorCategory = -(category + 1);
+			if (mLoadQueues.TryGetValue(mirrorCategory, out queue))
 			{
 				queue.IsPausing = isPause;
 			}
@@ -1133,9 +1133,8 @@ namespace ZalvaNo
 
         private bool ShouldParamNotBeDestroyed(object param)
         {
-            if (param is UnityEngine.Object)
+            if (param is UnityEngine.Object o)
             {
-				UnityEngine.Object o = param as UnityEngine.Object;
 				if (o.Equals(null))
 				{
 					return false;
