@@ -175,7 +175,7 @@ namespace ZalvaNo
 					if (!info.NeedDecode)
 					{
 						AssetBundle assetBundle = AssetBundle.LoadFromMemory(curBytes);
-						string[] names = assetBundle.GetAllAssetNames();
+						string[] names = assetBundle != null ? assetBundle.GetAllAssetNames() : null;
 						if (names != null && names.Length > 0)
 						{
 							AssetBundleRequest abr = assetBundle.LoadAssetAsync(names[0]);
@@ -184,7 +184,10 @@ namespace ZalvaNo
 						}
 						// Unload(false) keeps the loaded asset alive while the bundle itself is
 						// released.
-						assetBundle.Unload(false);
+						if (assetBundle != null)
+						{
+							assetBundle.Unload(false);
+						}
 					}
 				}
 
@@ -258,14 +261,17 @@ namespace ZalvaNo
 					if (!info.NeedDecode)
 					{
 						AssetBundle assetBundle = www.assetBundle;
-						string[] names = assetBundle.GetAllAssetNames();
+						string[] names = assetBundle != null ? assetBundle.GetAllAssetNames() : null;
 						if (names != null && names.Length > 0)
 						{
 							AssetBundleRequest abr = assetBundle.LoadAssetAsync(names[0]);
 							yield return abr;
 							result = abr.asset;
 						}
-						assetBundle.Unload(false);
+						if (assetBundle != null)
+						{
+							assetBundle.Unload(false);
+						}
 					}
 				}
 

@@ -190,6 +190,9 @@ public class LoaderTests
         LoadInfo now = new LoadInfo(Text("l4now.txt", "now"), WWWEnum.TEXT, 4);
         now.DownloadNow = true;
         Assert.Equal("now", LoadAndWait(now));
+        LoadInfo badNow = new LoadInfo(Text("l4bad.bundle", "not a bundle"), WWWEnum.MAIN_ASSET, 4);
+        badNow.DownloadNow = true;
+        Assert.Null(LoadAndWait(badNow));
         Assert.False(queued.called);
         Loader.Instance.SetQueuePauseState(4, false);
     }
